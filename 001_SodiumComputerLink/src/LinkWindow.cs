@@ -183,9 +183,10 @@ namespace SodiumComputerLink {
         }
 
         /// <summary>
-        /// Ratio of the window's DPI to 96. At 144 DPI it is 1.5.
+        /// Ratio of the window's DPI to 96, read from the form's current auto-scale dimensions,
+        /// since the form scales by DPI from 96. At 144 DPI it is 1.5.
         /// </summary>
-        float ScaleFactor { get { return DeviceDpi / 96f; } }
+        float ScaleFactor { get { return CurrentAutoScaleDimensions.Width / 96f; } }
         /// <summary>
         /// Converts a 96-DPI layout value to device pixels. Math.Round rounds halves to even, so at
         /// a scale of 1.5 U(28) gives 42 and U(27) gives 40, not 41.
@@ -617,12 +618,13 @@ namespace SodiumComputerLink {
         }
 
         /// <summary>
-        /// Sets the bounds of the first control carrying the tag, keeping the width at least 1.
+        /// Sets the bounds of the first control carrying the tag, keeping the width at least 1, and
+        /// raises it above the full-width labels, such as the one beside the startup button.
         /// Nothing happens if no control has that tag.
         /// </summary>
         static void Place(Panel panel, string tag, int x, int y, int width, int height) {
             var control = panel.Controls.Cast<Control>().FirstOrDefault(c => Convert.ToString(c.Tag) == tag);
-            if (control != null) control.SetBounds(x, y, Math.Max(1, width), height);
+            if (control != null) { control.SetBounds(x, y, Math.Max(1, width), height); control.BringToFront(); }
         }
 
         /// <summary>
