@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -106,6 +107,56 @@ public class LinkTests
             Environment.SetEnvironmentVariable("SODIUM_LINK_BROWSER", null);
             if (window != null) window.BeginInvoke(new Action(Application.ExitThread));
             thread.Join(10000);
+        }
+    }
+
+    [Fact]
+    public void ABackgroundStartWaitsUntilASecondLaunchBringsItForward()
+    {
+        string browser = Path.Combine(Folder(), "browser.json");
+        File.WriteAllText(browser, "{\"account\":\"@tester\",\"origin\":\"https://studio.test\"}");
+        Func<string, Process> start = argument =>
+        {
+            var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComputerLink.exe"), argument) { UseShellExecute = false };
+            info.EnvironmentVariables["SODIUM_LINK_BROWSER"] = browser;
+            return Process.Start(info);
+        };
+        Func<object, Dictionary<string, object>> local = command => Protocol.Request("/local", Protocol.ReadKey(), command);
+        using (var background = start("--background"))
+            try
+            {
+                Dictionary<string, object> status = null;
+                for (var deadline = DateTime.UtcNow.AddSeconds(30); status == null && DateTime.UtcNow < deadline; Thread.Sleep(250))
+                    try { status = local(null); } catch (Exception) { }
+                // Given time for a few polls, the background window has still not connected.
+                Thread.Sleep(3000);
+                status = local(null);
+                Assert.False(Protocol.Flag(status, "connecting"));
+                using (var second = start("--reconnect"))
+                {
+                    Assert.True(second.WaitForExit(30000));
+                    Assert.Equal(0, second.ExitCode);
+                }
+                status = local(null);
+                Assert.Equal("1", Protocol.Text(status, "showSerial"));
+                Assert.Single(Protocol.Array(status, "requests"));
+                Assert.False(background.HasExited);
+            }
+            finally
+            {
+                try { local(new { type = "quit" }); } catch (Exception) { }
+                if (!background.HasExited) background.Kill();
+            }
+    }
+
+    [Fact]
+    public void ReportErrorShowsTheErrorInTheFooter()
+    {
+        using (var window = new LinkWindow(true))
+        {
+            window.ReportError(new InvalidOperationException("Synthetic failure."));
+            Assert.Contains(window.Controls.OfType<Panel>().SelectMany(panel => panel.Controls.OfType<Label>()),
+                label => label.Text == "Computer Link could not complete this action. Synthetic failure.");
         }
     }
 
