@@ -181,10 +181,9 @@ internal static class Controller
     {
         // While a connect waits, the signed-in tab answers as soon as its file is there.
         if (connecting && requests.Count == 0) Browse();
-        Dictionary<string, object> project = null;
-        if (connected && Dictionary(tab, "project") != null)
-            project = new Dictionary<string, object> { { "id", Text(Dictionary(tab, "project"), "id") },
-                { "name", Text(Dictionary(tab, "project"), "name") }, { "tracks", Tracks().ToArray() } };
+        Dictionary<string, object> project = null, shared = Dictionary(tab, "project");
+        if (connected && shared != null)
+            project = new Dictionary<string, object> { { "id", Text(shared, "id") }, { "name", Text(shared, "name") }, { "tracks", Tracks().ToArray() } };
         bool startup;
         using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
             startup = run != null && run.GetValue("Sodium Computer Link") != null;
