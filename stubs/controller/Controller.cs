@@ -18,14 +18,12 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
+using SodiumComputerLink;
 
 internal static class Controller
 {
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    static readonly string DataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sodium Native Generators");
-    static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     /// <summary>
     /// Guards the state below, which the scan worker writes while requests are served.
     /// </summary>
@@ -44,14 +42,16 @@ internal static class Controller
     static int Main(string[] args)
     {
         if (!args.Contains("--controller")) return 0;
-        Directory.CreateDirectory(DataPath);
-        key = ReadKey() ?? NewKey();
-        string saved = Path.Combine(DataPath, "settings.json");
+        Directory.CreateDirectory(Protocol.DataPath);
+        // A missing, unreadable or invalid code is replaced.
+        try { key = Protocol.ReadKey(); }
+        catch (Exception) { key = NewKey(); }
+        string saved = Path.Combine(Protocol.DataPath, "settings.json");
         if (File.Exists(saved))
         {
-            var settings = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(saved));
-            folders = Strings(settings, "folders");
-            origins = Strings(settings, "origins");
+            var settings = Protocol.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(saved));
+            folders = Protocol.Array(settings, "folders").Select(Convert.ToString).ToList();
+            origins = Protocol.Array(settings, "origins").Select(Convert.ToString).ToList();
         }
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:19173/");
@@ -80,13 +80,13 @@ internal static class Controller
             {
                 if (http.Request.HttpMethod == "POST")
                     using (var reader = new StreamReader(http.Request.InputStream, Encoding.UTF8))
-                        quit = Run(Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()));
+                        quit = Run(Protocol.Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()));
                 reply = Status();
                 reply["quitReady"] = quit;
             }
         }
         catch (Exception refused) { code = 400; reply = Error(refused.Message); quit = false; }
-        byte[] body = Encoding.UTF8.GetBytes(Json.Serialize(reply));
+        byte[] body = Encoding.UTF8.GetBytes(Protocol.Json.Serialize(reply));
         http.Response.StatusCode = code;
         http.Response.ContentType = "application/json";
         http.Response.ContentLength64 = body.Length;
@@ -100,21 +100,21 @@ internal static class Controller
     /// </summary>
     static bool Run(Dictionary<string, object> command)
     {
-        string nonce = Text(command, "nonce");
-        switch (Text(command, "type"))
+        string nonce = Protocol.Text(command, "nonce");
+        switch (Protocol.Text(command, "type"))
         {
             case "connect":
                 connecting = !connected;
                 break;
             case "approve":
-                if (requests.RemoveAll(request => Text(request, "nonce") == nonce) == 0)
+                if (requests.RemoveAll(request => Protocol.Text(request, "nonce") == nonce) == 0)
                     throw new InvalidOperationException("That browser request has expired. Connect again from Sodium.");
-                origins.Add(Text(tab, "origin"));
+                origins.Add(Protocol.Text(tab, "origin"));
                 Save();
                 Connect();
                 break;
             case "reject":
-                requests.RemoveAll(request => Text(request, "nonce") == nonce);
+                requests.RemoveAll(request => Protocol.Text(request, "nonce") == nonce);
                 connecting = false;
                 break;
             case "show":
@@ -124,7 +124,7 @@ internal static class Controller
                 Scan();
                 break;
             case "settings":
-                var chosen = Strings(command, "folders");
+                var chosen = Protocol.Array(command, "folders").Select(Convert.ToString).ToList();
                 if (chosen.Count > 32) throw new InvalidOperationException("Choose up to 32 plugin folders.");
                 if (chosen.Any(folder => !Path.IsPathRooted(folder) || !Directory.Exists(folder)))
                     throw new InvalidOperationException("That folder is unavailable. Check its path and permissions.");
@@ -147,22 +147,22 @@ internal static class Controller
                 key = NewKey();
                 break;
             case "open-track":
-                var track = Tracks().FirstOrDefault(item => Text(item, "id") == Text(command, "trackId"));
+                var track = Tracks().FirstOrDefault(item => Protocol.Text(item, "id") == Protocol.Text(command, "trackId"));
                 if (track == null || !Equals(track["editable"], true) || !Equals(track["available"], true))
                     throw new InvalidOperationException("This track's plugin can't be opened on this computer.");
                 editorSerial++;
                 editorPending = true;
                 editorOpen = editorAttached = false;
-                context = new Dictionary<string, object> { { "trackId", Text(track, "id") } };
-                plugin = Text(track, "plugin");
+                context = new Dictionary<string, object> { { "trackId", Protocol.Text(track, "id") } };
+                plugin = Protocol.Text(track, "plugin");
                 editorSize = null;
                 break;
             case "editor-host":
                 if (context == null) throw new InvalidOperationException("No plugin editor is opening.");
                 editorPending = false;
                 editorOpen = editorAttached = true;
-                editorSize = Items(Dictionary(tab, "project"), "tracks")
-                    .Where(item => Text(item, "id") == Text(context, "trackId")).Select(item => Dictionary(item, "editorSize")).FirstOrDefault();
+                editorSize = Protocol.Array(Protocol.Object(tab, "project"), "tracks").OfType<Dictionary<string, object>>()
+                    .Where(item => Protocol.Text(item, "id") == Protocol.Text(context, "trackId")).Select(item => Protocol.Object(item, "editorSize")).FirstOrDefault();
                 break;
             case "close-editor":
                 editorPending = editorOpen = editorAttached = false;
@@ -181,9 +181,9 @@ internal static class Controller
     {
         // While a connect waits, the signed-in tab answers as soon as its file is there.
         if (connecting && requests.Count == 0) Browse();
-        Dictionary<string, object> project = null, shared = Dictionary(tab, "project");
+        Dictionary<string, object> project = null, shared = Protocol.Object(tab, "project");
         if (connected && shared != null)
-            project = new Dictionary<string, object> { { "id", Text(shared, "id") }, { "name", Text(shared, "name") }, { "tracks", Tracks().ToArray() } };
+            project = new Dictionary<string, object> { { "id", Protocol.Text(shared, "id") }, { "name", Protocol.Text(shared, "name") }, { "tracks", Tracks().ToArray() } };
         bool startup;
         using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
             startup = run != null && run.GetValue("Sodium Computer Link") != null;
@@ -208,17 +208,17 @@ internal static class Controller
     {
         string file = Environment.GetEnvironmentVariable("SODIUM_LINK_BROWSER");
         if (string.IsNullOrEmpty(file) || !File.Exists(file)) return;
-        tab = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
-        if (origins.Contains(Text(tab, "origin"))) Connect();
+        tab = Protocol.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+        if (origins.Contains(Protocol.Text(tab, "origin"))) Connect();
         else requests.Add(new Dictionary<string, object> { { "nonce", Guid.NewGuid().ToString("N") },
-            { "account", Text(tab, "account") }, { "origin", Text(tab, "origin") } });
+            { "account", Protocol.Text(tab, "account") }, { "origin", Protocol.Text(tab, "origin") } });
     }
 
     static void Connect()
     {
         connected = true;
         connecting = false;
-        account = Text(tab, "account");
+        account = Protocol.Text(tab, "account");
         requests.Clear();
     }
 
@@ -228,12 +228,12 @@ internal static class Controller
     /// </summary>
     static IEnumerable<Dictionary<string, object>> Tracks()
     {
-        return Items(Dictionary(tab, "project"), "tracks").Select(item => new Dictionary<string, object>
+        return Protocol.Array(Protocol.Object(tab, "project"), "tracks").OfType<Dictionary<string, object>>().Select(item => new Dictionary<string, object>
         {
-            { "id", Text(item, "id") }, { "name", Text(item, "name") }, { "plugin", Text(item, "plugin") },
-            { "owner", Text(item, "owner") }, { "editable", Text(item, "owner").Length == 0 },
+            { "id", Protocol.Text(item, "id") }, { "name", Protocol.Text(item, "name") }, { "plugin", Protocol.Text(item, "plugin") },
+            { "owner", Protocol.Text(item, "owner") }, { "editable", Protocol.Text(item, "owner").Length == 0 },
             { "available", catalog.OfType<Dictionary<string, object>>().Any(entry =>
-                string.Equals(Text(entry, "name"), Text(item, "plugin"), StringComparison.OrdinalIgnoreCase)) }
+                string.Equals(Protocol.Text(entry, "name"), Protocol.Text(item, "plugin"), StringComparison.OrdinalIgnoreCase)) }
         });
     }
 
@@ -280,22 +280,8 @@ internal static class Controller
 
     static void Save()
     {
-        File.WriteAllText(Path.Combine(DataPath, "settings.json"),
-            Json.Serialize(new Dictionary<string, object> { { "folders", folders }, { "origins", origins } }));
-    }
-
-    /// <summary>
-    /// The saved pairing code, or null when the file is missing, unreadable or not a valid code.
-    /// </summary>
-    static string ReadKey()
-    {
-        try
-        {
-            string saved = Encoding.ASCII.GetString(ProtectedData.Unprotect(
-                File.ReadAllBytes(Path.Combine(DataPath, "pairing.dpapi")), null, DataProtectionScope.CurrentUser));
-            return saved.Length >= 24 && saved.Length <= 128 && saved.All(c => char.IsLetterOrDigit(c) || c == '-' || c == '_') ? saved : null;
-        }
-        catch (Exception) { return null; }
+        File.WriteAllText(Path.Combine(Protocol.DataPath, "settings.json"),
+            Protocol.Json.Serialize(new Dictionary<string, object> { { "folders", folders }, { "origins", origins } }));
     }
 
     /// <summary>
@@ -307,7 +293,7 @@ internal static class Controller
         var random = new byte[32];
         using (var generator = RandomNumberGenerator.Create()) generator.GetBytes(random);
         string code = new string(random.Select(b => alphabet[b % alphabet.Length]).ToArray());
-        File.WriteAllBytes(Path.Combine(DataPath, "pairing.dpapi"),
+        File.WriteAllBytes(Path.Combine(Protocol.DataPath, "pairing.dpapi"),
             ProtectedData.Protect(Encoding.ASCII.GetBytes(code), null, DataProtectionScope.CurrentUser));
         return code;
     }
@@ -315,31 +301,5 @@ internal static class Controller
     static Dictionary<string, object> Error(string message)
     {
         return new Dictionary<string, object> { { "error", message } };
-    }
-
-    static string Text(Dictionary<string, object> data, string name)
-    {
-        object value;
-        return data != null && data.TryGetValue(name, out value) && value != null ? Convert.ToString(value) : "";
-    }
-
-    static Dictionary<string, object> Dictionary(Dictionary<string, object> data, string name)
-    {
-        object value;
-        return data != null && data.TryGetValue(name, out value) ? value as Dictionary<string, object> : null;
-    }
-
-    static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> data, string name)
-    {
-        object value;
-        var items = data != null && data.TryGetValue(name, out value) ? value as System.Collections.IEnumerable : null;
-        return items == null ? Enumerable.Empty<Dictionary<string, object>>() : items.OfType<Dictionary<string, object>>();
-    }
-
-    static List<string> Strings(Dictionary<string, object> data, string name)
-    {
-        object value;
-        var items = data != null && data.TryGetValue(name, out value) ? value as System.Collections.IEnumerable : null;
-        return items == null ? new List<string>() : items.Cast<object>().Select(Convert.ToString).ToList();
     }
 }
