@@ -26,11 +26,11 @@ namespace SodiumComputerLink {
                 try { using (var window = new LinkWindow(true)) window.VerifyStates(); return 0; }
                 catch (Exception error) { Console.Error.WriteLine(error.Message); return 1; }
             }
+            bool background = mode == "--background";
             if (AnotherRunning()) {
-                if (mode != "--background") Protocol.ShowExisting(command => Protocol.Request("/local", Protocol.ReadKey(), command));
+                if (!background) Protocol.ShowExisting(command => Protocol.Request("/local", Protocol.ReadKey(), command));
                 return 0;
             }
-            bool background = mode == "--background";
             var link = new LinkWindow(false, !background);
             Application.ThreadException += (sender, e) => link.ReportError(e.Exception);
             if (background) link.Shown += delegate { link.Hide(); };
