@@ -40,19 +40,20 @@ namespace SodiumComputerLink {
 
         /// <summary>
         /// Under Mono another process takes the runtime's name ("mono-sgen"), so a runtime process
-        /// counts when its command line on Linux starts ComputerLink.exe.
+        /// counts when its command line on Linux starts ComputerLink.exe. A process that has exited
+        /// by the time it is read, or whose command line can't be read, is skipped.
         /// </summary>
         static bool AnotherRunning() {
             int self = Process.GetCurrentProcess().Id;
             foreach (var process in Process.GetProcesses())
                 using (process) {
                     if (process.Id == self) continue;
-                    if (process.ProcessName == "ComputerLink") return true;
                     string commandLine = "/proc/" + process.Id + "/cmdline";
                     try {
+                        if (process.ProcessName == "ComputerLink") return true;
                         if (process.ProcessName.StartsWith("mono") && File.Exists(commandLine)
                             && File.ReadAllText(commandLine).Split('\0').Any(argument => Path.GetFileName(argument) == "ComputerLink.exe")) return true;
-                    } catch (IOException) { }
+                    } catch (Exception gone) when (gone is IOException || gone is InvalidOperationException) { }
                 }
             return false;
         }
