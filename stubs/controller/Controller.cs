@@ -5,9 +5,10 @@
  * InstallCore.Smoke's "python.exe -I -B -c ..." is, it exits 0 at once.
  *
  * As the controller it keeps the pairing code in pairing.dpapi, answers on 127.0.0.1:19173 with the
- * status that LinkWindow reads, and carries out its commands. The signed-in Sodium browser tab is a
- * JSON file named by SODIUM_LINK_BROWSER: {account, origin, project {id, name, tracks [{id, name,
- * plugin, owner, editorSize}]}}. The plugin editor is not hosted: editor-host only reports it open.
+ * status that LinkWindow reads, and carries out its commands. After a quit it answers for 2 s more
+ * with quitting set, then stops listening. The signed-in Sodium browser tab is a JSON file named by
+ * SODIUM_LINK_BROWSER: {account, origin, project {id, name, tracks [{id, name, plugin, owner,
+ * editorSize}]}}. The plugin editor is not hosted: editor-host only reports it open.
  */
 using System;
 using System.Collections.Generic;
@@ -32,7 +33,7 @@ internal static class Controller
     static List<string> folders = new List<string>(), origins = new List<string>();
     static List<object> catalog = new List<object>(), scanErrors = new List<object>();
     static readonly List<Dictionary<string, object>> requests = new List<Dictionary<string, object>>();
-    static bool scanning, connected, connecting, editorPending, editorOpen, editorAttached;
+    static bool scanning, connected, connecting, editorPending, editorOpen, editorAttached, quitting;
     static int scanRun, scanDone, scanTotal, showSerial, editorSerial;
     /// <summary>
     /// tab is the browser file as last read; context and editorSize describe the editor.
@@ -58,6 +59,11 @@ internal static class Controller
         listener.Start();
         lock (Gate) Scan();
         while (!Serve(listener.GetContext())) { }
+        // For 2 s after a quit every status says quitting, so a window that did not ask for it
+        // sees it at its next poll and closes; then the port closes.
+        var next = listener.BeginGetContext(null, null);
+        for (var end = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < end; )
+            if (next.AsyncWaitHandle.WaitOne(100)) { Serve(listener.EndGetContext(next)); next = listener.BeginGetContext(null, null); }
         listener.Stop();
         return 0;
     }
@@ -170,6 +176,7 @@ internal static class Controller
                 plugin = "";
                 break;
             case "quit":
+                quitting = true;
                 return true;
             default:
                 throw new InvalidOperationException("Computer Link does not know that command.");
@@ -197,7 +204,7 @@ internal static class Controller
             { "settings", new Dictionary<string, object> { { "folders", folders.ToArray() }, { "startup", startup } } },
             { "showSerial", showSerial }, { "editorSerial", editorSerial }, { "editorPending", editorPending },
             { "editorOpen", editorOpen }, { "editorAttached", editorAttached }, { "editorSize", editorSize },
-            { "context", context }, { "plugin", plugin }, { "error", "" }
+            { "context", context }, { "plugin", plugin }, { "quitting", quitting }, { "error", "" }
         };
     }
 
