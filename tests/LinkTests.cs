@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -67,12 +68,29 @@ public class LinkTests
         using (var image = Image.FromFile(output)) Assert.Equal(new Size(640, 420), image.Size);
     }
 
-    [Fact]
-    public void TheWindowStartsTheControllerConnectsOnceAndPairs()
+    const string Tab = "{\"account\":\"@tester\",\"origin\":\"https://studio.test\"";
+
+    /// <summary>
+    /// The controller's saved settings: these plugin folders, and the test browser already approved.
+    /// </summary>
+    static string Saved(params string[] folders)
     {
-        string browser = Path.Combine(Folder(), "browser.json");
-        File.WriteAllText(browser, "{\"account\":\"@tester\",\"origin\":\"https://studio.test\",\"project\":{\"id\":\"p\",\"name\":\"Take\",\"tracks\":[]}}");
-        Environment.SetEnvironmentVariable("SODIUM_LINK_BROWSER", browser);
+        return Protocol.Json.Serialize(new { folders, origins = new[] { "https://studio.test" } });
+    }
+
+    /// <summary>
+    /// Runs a LinkWindow as Program does, on its own thread, with the controller stand-in that it
+    /// starts, the browser tab and the controller settings given; the test gets the window once it
+    /// has applied its first status (the footer shows the version) and no command runs.
+    /// </summary>
+    static void WithWindow(string browser, string settings, Action<LinkWindow, Func<object, Dictionary<string, object>>> test)
+    {
+        string tab = Path.Combine(Folder(), "browser.json");
+        File.WriteAllText(tab, browser);
+        Directory.CreateDirectory(Protocol.DataPath);
+        File.WriteAllText(Path.Combine(Protocol.DataPath, "settings.json"), settings);
+        Environment.SetEnvironmentVariable("SODIUM_LINK_BROWSER", tab);
+        Func<object, Dictionary<string, object>> local = command => Protocol.Request("/local", Protocol.ReadKey(), command);
         LinkWindow window = null;
         var shown = new ManualResetEventSlim();
         var thread = new Thread(() =>
@@ -85,29 +103,156 @@ public class LinkTests
         try
         {
             Assert.True(shown.Wait(20000));
-            Func<object, Dictionary<string, object>> local = command => Protocol.Request("/local", Protocol.ReadKey(), command);
-            Dictionary<string, object> status = null;
-            // The window finds no controller, starts it, and its one automatic connect brings the
-            // browser's request to pair.
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(250))
-            {
-                try { status = local(null); } catch (Exception) { continue; }
-                if (Protocol.Array(status, "requests").Length > 0) break;
-            }
-            var request = (Dictionary<string, object>)Protocol.Array(status, "requests").Single();
-            Assert.Equal("https://studio.test", Protocol.Text(request, "origin"));
-            local(new { type = "approve", nonce = Protocol.Text(request, "nonce") });
-            status = local(null);
-            Assert.True(Protocol.Flag(status, "connected"));
-            Assert.Equal("@tester", Protocol.Text(status, "account"));
-            Assert.True(Protocol.Flag(local(new { type = "quit" }), "quitReady"));
+            Until(() => On(window, () => All(window).OfType<Label>().Any(label => label.Text.StartsWith("v")) && Find(window, "Settings").Enabled));
+            test(window, local);
         }
         finally
         {
             Environment.SetEnvironmentVariable("SODIUM_LINK_BROWSER", null);
-            if (window != null) window.BeginInvoke(new Action(Application.ExitThread));
+            Quit(local);
+            try { window.BeginInvoke(new Action(Application.ExitThread)); } catch (Exception) { }
             thread.Join(10000);
         }
+    }
+
+    /// <summary>
+    /// Quits the controller as StopSafely does and waits for its port to close, so that the next
+    /// test's window starts a controller of its own.
+    /// </summary>
+    static void Quit(Func<object, Dictionary<string, object>> local)
+    {
+        try { local(new { type = "quit" }); } catch (Exception) { }
+        Until(Protocol.ControllerUnavailable);
+    }
+
+    static void Until(Func<bool> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
+        {
+            try { if (condition()) return; } catch (Exception) { }
+            Assert.True(DateTime.UtcNow < deadline, "Not reached in 30 s.");
+        }
+    }
+
+    static T On<T>(LinkWindow window, Func<T> read)
+    {
+        return (T)window.Invoke(read);
+    }
+
+    static IEnumerable<Control> All(Control parent)
+    {
+        return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
+    }
+
+    /// <summary>
+    /// The window's button with this track id, Tag or text. Call on the window's thread.
+    /// </summary>
+    static LinkButton Find(LinkWindow window, string name)
+    {
+        return All(window).OfType<LinkButton>().FirstOrDefault(button => button.Name == name || Convert.ToString(button.Tag) == name || button.Text == name);
+    }
+
+    /// <summary>
+    /// Clicks the button on the window's thread as soon as it is there and enabled.
+    /// </summary>
+    static void Press(LinkWindow window, string name)
+    {
+        Until(() => On(window, () =>
+        {
+            var button = Find(window, name);
+            if (button == null || !button.Enabled) return false;
+            button.PerformClick();
+            return true;
+        }));
+    }
+
+    /// <summary>
+    /// Raises the form's KeyDown, as KeyPreview delivers a key from any of its controls.
+    /// </summary>
+    static void Key(LinkWindow window, Keys key)
+    {
+        window.Invoke(new Action(() => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { new KeyEventArgs(key) })));
+    }
+
+    [Fact]
+    public void TheWindowStartsTheControllerConnectsOncePairsAndClosesOnAnOutsideQuit()
+    {
+        WithWindow(Tab + ",\"project\":{\"id\":\"p\",\"name\":\"Take\",\"tracks\":[]}}", "{}", (window, local) =>
+        {
+            // The window found no controller and started it; its one automatic connect brings the
+            // browser's request to pair, which the approval page allows.
+            Press(window, "pair-allow");
+            Until(() => Protocol.Flag(local(null), "connected"));
+            Assert.Equal("@tester", Protocol.Text(local(null), "account"));
+            // A quit from another caller, as StopSafely sends it, closes the window.
+            Assert.True(Protocol.Flag(local(new { type = "quit" }), "quitReady"));
+            Until(() => window.IsDisposed);
+        });
+    }
+
+    [Fact]
+    public void OpenShowsTheEditorOfAnEditableTrackAtItsSizeAndBackClosesIt()
+    {
+        string plugins = Folder();
+        Directory.CreateDirectory(Path.Combine(plugins, "Synth.vst3"));
+        WithWindow(Tab + ",\"project\":{\"id\":\"p\",\"name\":\"Take\",\"tracks\":[{\"id\":\"t1\",\"name\":\"Piano\",\"plugin\":\"Synth\","
+            + "\"editorSize\":{\"width\":640,\"height\":360}},{\"id\":\"t2\",\"name\":\"Pad\",\"plugin\":\"Synth\",\"owner\":\"collaborator\"}]}}", Saved(plugins), (window, local) =>
+        {
+            Until(() => On(window, () => Find(window, "t1").Enabled));
+            Assert.False(On(window, () => Find(window, "t2").Enabled));
+            Press(window, "t1");
+            // The window grows to the editor's 640 x 360 plus 2 x 28 across and 104 + 74 + 52 down.
+            Until(() => Protocol.Flag(local(null), "editorOpen") && On(window, () => window.ClientSize) == new Size(696, 590));
+            Assert.Equal("t1", Protocol.Text(Protocol.Object(local(null), "context"), "trackId"));
+            Press(window, "Back");
+            Until(() => !Protocol.Flag(local(null), "editorOpen") && On(window, () => Find(window, "t1") != null));
+        });
+    }
+
+    [Fact]
+    public void SettingsToggleStartupRemoveAFolderAndDisconnectBrowsers()
+    {
+        string plugins = Folder(), first = Directory.CreateDirectory(Path.Combine(plugins, "a")).FullName, second = Directory.CreateDirectory(Path.Combine(plugins, "b")).FullName;
+        WithWindow(Tab + "}", Saved(first, second), (window, local) =>
+        {
+            Func<Dictionary<string, object>> saved = () => Protocol.Object(local(null), "settings");
+            Until(() => Protocol.Flag(local(null), "connected"));
+            string code = Protocol.ReadKey();
+            Press(window, "Settings");
+            Press(window, "startup");
+            Until(() => Protocol.Flag(saved(), "startup"));
+            Press(window, "startup");
+            Until(() => !Protocol.Flag(saved(), "startup"));
+            Press(window, "Remove " + first);
+            Until(() => Protocol.Array(saved(), "folders").SequenceEqual(new object[] { second }));
+            Press(window, "disconnect");
+            Press(window, "confirm");
+            Until(() => !Protocol.Flag(local(null), "connected") && Protocol.ReadKey() != code);
+        });
+    }
+
+    [Fact]
+    public void QuitComputerLinkEndsTheControllerAndClosesTheWindow()
+    {
+        WithWindow(Tab + "}", Saved(), (window, local) =>
+        {
+            Press(window, "Settings");
+            Press(window, "quit");
+            Until(() => window.IsDisposed && Protocol.ControllerUnavailable());
+        });
+    }
+
+    [Fact]
+    public void PageDownScrollsTheSettingsAndEscapeGoesHome()
+    {
+        WithWindow(Tab + "}", Saved(), (window, local) =>
+        {
+            Press(window, "Settings");
+            Key(window, Keys.Next);
+            Assert.True(On(window, () => All(window).OfType<ScrollSheet>().Single().AutoScrollPosition.Y) < 0);
+            Key(window, Keys.Escape);
+            Assert.True(On(window, () => Find(window, "quit") == null && All(window).OfType<LinkButton>().Any(button => button.Text.StartsWith("Connect"))));
+        });
     }
 
     [Fact]
@@ -144,7 +289,7 @@ public class LinkTests
             }
             finally
             {
-                try { local(new { type = "quit" }); } catch (Exception) { }
+                Quit(local);
                 if (!background.HasExited) background.Kill();
             }
     }
