@@ -83,14 +83,13 @@ public class LinkTests
     /// starts, the browser tab and the controller settings given; the test gets the window once it
     /// has applied its first status (the footer shows the version) and no command runs.
     /// </summary>
-    static void WithWindow(string browser, string settings, Action<LinkWindow, Func<object, Dictionary<string, object>>> test)
+    static void WithWindow(string browser, string settings, Action<LinkWindow> test)
     {
         string tab = Path.Combine(Folder(), "browser.json");
         File.WriteAllText(tab, browser);
         Directory.CreateDirectory(Protocol.DataPath);
         File.WriteAllText(Path.Combine(Protocol.DataPath, "settings.json"), settings);
         Environment.SetEnvironmentVariable("SODIUM_LINK_BROWSER", tab);
-        Func<object, Dictionary<string, object>> local = command => Protocol.Request("/local", Protocol.ReadKey(), command);
         LinkWindow window = null;
         var shown = new ManualResetEventSlim();
         var thread = new Thread(() =>
@@ -104,24 +103,32 @@ public class LinkTests
         {
             Assert.True(shown.Wait(20000));
             Until(() => On(window, () => All(window).OfType<Label>().Any(label => label.Text.StartsWith("v")) && Find(window, "Settings").Enabled));
-            test(window, local);
+            test(window);
         }
         finally
         {
             Environment.SetEnvironmentVariable("SODIUM_LINK_BROWSER", null);
-            Quit(local);
+            Quit();
             try { window.BeginInvoke(new Action(Application.ExitThread)); } catch (Exception) { }
             thread.Join(10000);
         }
     }
 
     /// <summary>
+    /// Sends a command, or reads the status, with the saved pairing code as the window does.
+    /// </summary>
+    static Dictionary<string, object> Local(object command = null)
+    {
+        return Protocol.Request("/local", Protocol.ReadKey(), command);
+    }
+
+    /// <summary>
     /// Quits the controller as StopSafely does and waits for its port to close, so that the next
     /// test's window starts a controller of its own.
     /// </summary>
-    static void Quit(Func<object, Dictionary<string, object>> local)
+    static void Quit()
     {
-        try { local(new { type = "quit" }); } catch (Exception) { }
+        try { Local(new { type = "quit" }); } catch (Exception) { }
         Until(Protocol.ControllerUnavailable);
     }
 
@@ -177,15 +184,15 @@ public class LinkTests
     [Fact]
     public void TheWindowStartsTheControllerConnectsOncePairsAndClosesOnAnOutsideQuit()
     {
-        WithWindow(Tab + ",\"project\":{\"id\":\"p\",\"name\":\"Take\",\"tracks\":[]}}", "{}", (window, local) =>
+        WithWindow(Tab + ",\"project\":{\"id\":\"p\",\"name\":\"Take\",\"tracks\":[]}}", "{}", window =>
         {
             // The window found no controller and started it; its one automatic connect brings the
             // browser's request to pair, which the approval page allows.
             Press(window, "pair-allow");
-            Until(() => Protocol.Flag(local(null), "connected"));
-            Assert.Equal("@tester", Protocol.Text(local(null), "account"));
+            Until(() => Protocol.Flag(Local(), "connected"));
+            Assert.Equal("@tester", Protocol.Text(Local(), "account"));
             // A quit from another caller, as StopSafely sends it, closes the window.
-            Assert.True(Protocol.Flag(local(new { type = "quit" }), "quitReady"));
+            Assert.True(Protocol.Flag(Local(new { type = "quit" }), "quitReady"));
             Until(() => window.IsDisposed);
         });
     }
@@ -196,16 +203,16 @@ public class LinkTests
         string plugins = Folder();
         Directory.CreateDirectory(Path.Combine(plugins, "Synth.vst3"));
         WithWindow(Tab + ",\"project\":{\"id\":\"p\",\"name\":\"Take\",\"tracks\":[{\"id\":\"t1\",\"name\":\"Piano\",\"plugin\":\"Synth\","
-            + "\"editorSize\":{\"width\":640,\"height\":360}},{\"id\":\"t2\",\"name\":\"Pad\",\"plugin\":\"Synth\",\"owner\":\"collaborator\"}]}}", Saved(plugins), (window, local) =>
+            + "\"editorSize\":{\"width\":640,\"height\":360}},{\"id\":\"t2\",\"name\":\"Pad\",\"plugin\":\"Synth\",\"owner\":\"collaborator\"}]}}", Saved(plugins), window =>
         {
             Until(() => On(window, () => Find(window, "t1").Enabled));
             Assert.False(On(window, () => Find(window, "t2").Enabled));
             Press(window, "t1");
             // The window grows to the editor's 640 x 360 plus 2 x 28 across and 104 + 74 + 52 down.
-            Until(() => Protocol.Flag(local(null), "editorOpen") && On(window, () => window.ClientSize) == new Size(696, 590));
-            Assert.Equal("t1", Protocol.Text(Protocol.Object(local(null), "context"), "trackId"));
+            Until(() => Protocol.Flag(Local(), "editorOpen") && On(window, () => window.ClientSize) == new Size(696, 590));
+            Assert.Equal("t1", Protocol.Text(Protocol.Object(Local(), "context"), "trackId"));
             Press(window, "Back");
-            Until(() => !Protocol.Flag(local(null), "editorOpen") && On(window, () => Find(window, "t1") != null));
+            Until(() => !Protocol.Flag(Local(), "editorOpen") && On(window, () => Find(window, "t1") != null));
         });
     }
 
@@ -213,10 +220,10 @@ public class LinkTests
     public void SettingsToggleStartupRemoveAFolderAndDisconnectBrowsers()
     {
         string plugins = Folder(), first = Directory.CreateDirectory(Path.Combine(plugins, "a")).FullName, second = Directory.CreateDirectory(Path.Combine(plugins, "b")).FullName;
-        WithWindow(Tab + "}", Saved(first, second), (window, local) =>
+        WithWindow(Tab + "}", Saved(first, second), window =>
         {
-            Func<Dictionary<string, object>> saved = () => Protocol.Object(local(null), "settings");
-            Until(() => Protocol.Flag(local(null), "connected"));
+            Func<Dictionary<string, object>> saved = () => Protocol.Object(Local(), "settings");
+            Until(() => Protocol.Flag(Local(), "connected"));
             string code = Protocol.ReadKey();
             Press(window, "Settings");
             Press(window, "startup");
@@ -227,14 +234,14 @@ public class LinkTests
             Until(() => Protocol.Array(saved(), "folders").SequenceEqual(new object[] { second }));
             Press(window, "disconnect");
             Press(window, "confirm");
-            Until(() => !Protocol.Flag(local(null), "connected") && Protocol.ReadKey() != code);
+            Until(() => !Protocol.Flag(Local(), "connected") && Protocol.ReadKey() != code);
         });
     }
 
     [Fact]
     public void QuitComputerLinkEndsTheControllerAndClosesTheWindow()
     {
-        WithWindow(Tab + "}", Saved(), (window, local) =>
+        WithWindow(Tab + "}", Saved(), window =>
         {
             Press(window, "Settings");
             Press(window, "quit");
@@ -245,7 +252,7 @@ public class LinkTests
     [Fact]
     public void PageDownScrollsTheSettingsAndEscapeGoesHome()
     {
-        WithWindow(Tab + "}", Saved(), (window, local) =>
+        WithWindow(Tab + "}", Saved(), window =>
         {
             Press(window, "Settings");
             Key(window, Keys.Next);
@@ -266,30 +273,29 @@ public class LinkTests
             info.EnvironmentVariables["SODIUM_LINK_BROWSER"] = browser;
             return Process.Start(info);
         };
-        Func<object, Dictionary<string, object>> local = command => Protocol.Request("/local", Protocol.ReadKey(), command);
         using (var background = start("--background"))
             try
             {
                 Dictionary<string, object> status = null;
                 for (var deadline = DateTime.UtcNow.AddSeconds(30); status == null && DateTime.UtcNow < deadline; Thread.Sleep(250))
-                    try { status = local(null); } catch (Exception) { }
+                    try { status = Local(); } catch (Exception) { }
                 // Given time for a few polls, the background window has still not connected.
                 Thread.Sleep(3000);
-                status = local(null);
+                status = Local();
                 Assert.False(Protocol.Flag(status, "connecting"));
                 using (var second = start("--reconnect"))
                 {
                     Assert.True(second.WaitForExit(30000));
                     Assert.Equal(0, second.ExitCode);
                 }
-                status = local(null);
+                status = Local();
                 Assert.Equal("1", Protocol.Text(status, "showSerial"));
                 Assert.Single(Protocol.Array(status, "requests"));
                 Assert.False(background.HasExited);
             }
             finally
             {
-                Quit(local);
+                Quit();
                 if (!background.HasExited) background.Kill();
             }
     }
