@@ -266,7 +266,7 @@ public class LinkTests
     public void ABackgroundStartWaitsUntilASecondLaunchBringsItForward()
     {
         string browser = Path.Combine(Folder(), "browser.json");
-        File.WriteAllText(browser, "{\"account\":\"@tester\",\"origin\":\"https://studio.test\"}");
+        File.WriteAllText(browser, Tab + "}");
         Func<string, Process> start = argument =>
         {
             var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComputerLink.exe"), argument) { UseShellExecute = false };
@@ -276,12 +276,10 @@ public class LinkTests
         using (var background = start("--background"))
             try
             {
-                Dictionary<string, object> status = null;
-                for (var deadline = DateTime.UtcNow.AddSeconds(30); status == null && DateTime.UtcNow < deadline; Thread.Sleep(250))
-                    try { status = Local(); } catch (Exception) { }
+                Until(() => Local() != null);
                 // Given time for a few polls, the background window has still not connected.
                 Thread.Sleep(3000);
-                status = Local();
+                var status = Local();
                 Assert.False(Protocol.Flag(status, "connecting"));
                 using (var second = start("--reconnect"))
                 {
