@@ -231,7 +231,8 @@ namespace SodiumComputerLink {
             settings.SetBounds(m, U(12), U(40), U(40));
             version.SetBounds(m + U(56), U(14), U(72), U(35));
             version.ForeColor = Brand.Muted;
-            version.Font = Brand.Font(9f);
+            // The label starts at 11 pt; its 9 pt font is made once, not on every layout.
+            if (version.Font.Size != 9f) version.Font = Brand.Font(9f);
             notice.SetBounds(m + U(135), U(6), Math.Max(1, footer.Width - m * 2 - U(135)), U(57));
             notice.TextAlign = ContentAlignment.MiddleRight;
             // Checking sheet.Parent confirms the sheet is the live page content before it is
