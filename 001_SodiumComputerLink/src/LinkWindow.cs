@@ -121,7 +121,7 @@ namespace SodiumComputerLink {
         internal LinkWindow(bool renderOnly = false, bool connectOnStartup = true) {
             preview = renderOnly;
             // Preview never auto-connects, whatever the caller asks.
-            connectOnReady = preview ? false : connectOnStartup;
+            connectOnReady = !preview && connectOnStartup;
             Text = "Sodium — Computer Link";
             FormBorderStyle = FormBorderStyle.None;
             ControlBox = false;
@@ -489,9 +489,8 @@ namespace SodiumComputerLink {
         /// </summary>
         void UpdateHome() {
             if (state == null || connect == null) return;
-            // This local variable shadows the count label, which is reached through this.count.
-            int count = Protocol.Array(state, "catalog").Length;
-            this.count.Text = count + (count == 1 ? " plugin linked to Sodium" : " plugins linked to Sodium");
+            int plugins = Protocol.Array(state, "catalog").Length;
+            count.Text = plugins + (plugins == 1 ? " plugin linked to Sodium" : " plugins linked to Sodium");
             var progress = Protocol.Object(state, "scanProgress");
             // For example, done 12 of total 40 shows "Scanning plugins… 12 / 40". Missing values
             // show as 0.
@@ -866,11 +865,11 @@ namespace SodiumComputerLink {
             }
             if (currentPage == "editor" && editorSurface != null) {
                 if (Protocol.Flag(state, "editorOpen")) editorSeen = true;
-                var size = Protocol.Object(state, "editorSize"); int size_width, size_height;
+                var size = Protocol.Object(state, "editorSize"); int width, height;
                 // The window is refitted only when the editor is attached and both reported
                 // dimensions parse to positive numbers.
-                if (Protocol.Flag(state, "editorAttached") && int.TryParse(Protocol.Text(size, "width", ""), out size_width)
-                    && int.TryParse(Protocol.Text(size, "height", ""), out size_height) && size_width > 0 && size_height > 0) FitEditor(size_width, size_height);
+                if (Protocol.Flag(state, "editorAttached") && int.TryParse(Protocol.Text(size, "width", ""), out width)
+                    && int.TryParse(Protocol.Text(size, "height", ""), out height) && width > 0 && height > 0) FitEditor(width, height);
                 string editorError = Protocol.Text(state, "editorError", "");
                 if (editorError.Length > 0) Notice(editorError, true);
                 // The loading indicator shows only while the editor is not attached and there is
@@ -1008,8 +1007,8 @@ namespace SodiumComputerLink {
                         throw new InvalidOperationException("Home control is clipped at " + size + ": " + control.AccessibleName);
                 }
                 BuildSettings();
-                var endScroll = sheet.Page.Controls.Cast<Control>().First(c => Convert.ToString(c.Tag) == "quit");
-                if (endScroll.Bottom > sheet.Page.Height) throw new InvalidOperationException("Quit control is unreachable.");
+                var quit = sheet.Page.Controls.Cast<Control>().First(c => Convert.ToString(c.Tag) == "quit");
+                if (quit.Bottom > sheet.Page.Height) throw new InvalidOperationException("Quit control is unreachable.");
                 BuildHome(); next["connected"] = true; next["project"] = PreviewProject(); ApplyState(next);
                 BuildHome(); Arrange();
                 var home = sheet.Page.Controls.OfType<LinkButton>().ToArray();
