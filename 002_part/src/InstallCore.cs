@@ -305,7 +305,7 @@ internal static class InstallCore
             {
                 // Quitting counts only when the reply JSON holds quitReady equal to boolean true;
                 // any other reply throws into the catch below.
-                var status = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(reader.ReadToEnd());
+                var status = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
                 if (!status.ContainsKey("quitReady") || !Equals(status["quitReady"], true))
                     throw new InvalidOperationException();
             }
@@ -543,7 +543,7 @@ internal static class InstallCore
         if (!RegularPath(destination, true)) throw new InvalidOperationException("The saved sounds folder contains a link. Remove the link before updating.");
         // Maps the full path of each source file copied in this run to its new path, for the
         // manifest rewrite below.
-        var migratedFiles = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var migratedFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Only top-level files are copied. latest-ready.json is handled after the loop, and
         // .vstname files travel with their .vststate pair.
         foreach (var file in Directory.GetFiles(source))
@@ -556,12 +556,12 @@ internal static class InstallCore
                     MigratePresetPair(file, destination);
                 else
                 {
-                var target = Path.Combine(destination, Path.GetFileName(file));
-                // Existing destination items are never replaced; a skipped file is not recorded in
-                // migratedFiles.
-                if (!File.Exists(target) && !Directory.Exists(target))
-                    using (var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
-                        if (AddMigratedFile(target, input.CopyTo)) migratedFiles.Add(Path.GetFullPath(file), target);
+                    var target = Path.Combine(destination, Path.GetFileName(file));
+                    // Existing destination items are never replaced; a skipped file is not recorded
+                    // in migratedFiles.
+                    if (!File.Exists(target) && !Directory.Exists(target))
+                        using (var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                            if (AddMigratedFile(target, input.CopyTo)) migratedFiles.Add(Path.GetFullPath(file), target);
                 }
             }
         }
@@ -572,18 +572,18 @@ internal static class InstallCore
         if (File.Exists(destinationManifest) || Directory.Exists(destinationManifest) ||
             !RegularPath(migratedManifest, false) || new FileInfo(migratedManifest).Length > 1024 * 1024) return;
         var serializer = new JavaScriptSerializer();
-        System.Collections.Generic.Dictionary<string, object> manifest;
-        try { manifest = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(migratedManifest)); }
+        Dictionary<string, object> manifest;
+        try { manifest = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(migratedManifest)); }
         catch (ArgumentException) { return; }
         if (manifest == null) return;
         int rewritten = 0;
         // Both keys are optional. Any key that is present but isn't an absolute path string, or
         // doesn't map to a regular migrated file, drops the whole rewrite, so no half-updated
         // manifest is ever written.
-        foreach (var keyValue in new[] { "file", "renderFile" })
+        foreach (var key in new[] { "file", "renderFile" })
         {
             object value;
-            if (!manifest.TryGetValue(keyValue, out value)) continue;
+            if (!manifest.TryGetValue(key, out value)) continue;
             var text = value as string;
             if (!AbsolutePath(text)) return;
             string path;
@@ -599,7 +599,7 @@ internal static class InstallCore
                 if (!SameMigrationFile(path, migrated)) return;
             }
             if (!RegularPath(migrated, false)) return;
-            manifest[keyValue] = migrated;
+            manifest[key] = migrated;
             rewritten++;
         }
         // Written only if at least one key changed, through the same no-overwrite rename as other
@@ -611,7 +611,7 @@ internal static class InstallCore
 
     private static void MigrateLegacySessions()
     {
-        var commands = new System.Collections.Generic.List<string>();
+        var commands = new List<string>();
         // Values are read without expanding environment names, so a command using %VAR% paths
         // fails LegacyScript's rooted-path check. A missing value adds null, which LegacyScript
         // also rejects.
@@ -689,7 +689,7 @@ internal static class InstallCore
     internal static void Register(bool startup)
     {
         // The quoted shell path is reused for the protocol command and the Run value.
-        var icon = "\"" + Path.Combine(Current, "ComputerLink.exe") + "\"";
+        var shellPath = "\"" + Path.Combine(Current, "ComputerLink.exe") + "\"";
         using (var protocol = Registry.CurrentUser.CreateSubKey(ProtocolKey))
         {
             protocol.SetValue("", "URL:Sodium Computer Link");
@@ -697,12 +697,12 @@ internal static class InstallCore
             protocol.SetValue("URL Protocol", "");
         }
         using (var command = Registry.CurrentUser.CreateSubKey(@"Software\Classes\sodium-native\shell\open\command"))
-            command.SetValue("", icon + " --reconnect");
+            command.SetValue("", shellPath + " --reconnect");
         using (var run = Registry.CurrentUser.CreateSubKey(StartupKey))
         {
             // Autostart is written only when startup is true. The Sodium Native Generators Run
             // value is always removed, and a missing one is not an error.
-            if (startup) run.SetValue("Sodium Computer Link", icon + " --background");
+            if (startup) run.SetValue("Sodium Computer Link", shellPath + " --background");
             run.DeleteValue("Sodium Native Generators", false);
         }
         using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey))
@@ -719,8 +719,7 @@ internal static class InstallCore
         var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Sodium Computer Link.lnk");
         // The shortcut is made through the WScript.Shell COM object, and both COM objects are
         // released even if Save throws.
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         try
         {
             dynamic link = shell.CreateShortcut(shortcut);
